@@ -29,7 +29,7 @@ try
                 if (File.Exists(destination) && Sha256(destination).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!Uri.TryCreate(file.Url, UriKind.Absolute, out var fileUri) || fileUri.Scheme != Uri.UriSchemeHttps) throw new InvalidDataException("URL HTTPS invalide pour " + file.Path + ".");
                 Console.WriteLine("Mise a jour: " + file.Path);
-                var directory = Path.GetDirectoryName(destination)!; Directory.CreateDirectory(directory);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 var temporary = destination + ".download";
                 await using (var source = await http.GetStreamAsync(fileUri)) await using (var output = File.Create(temporary)) await source.CopyToAsync(output);
                 // The file is downloaded to a ".download" copy and replaces the destination only
